@@ -187,9 +187,9 @@ namespace RalroTix
         }
     }
 
-    // The server's address.
+    // The server's address; RALROTIX_SITE points it elsewhere, such as at the site stand-in.
     internal static class ServerConfig
     {
-        public const string Url = "https://game-portal.example";
+        public static readonly string Url = Environment.GetEnvironmentVariable("RALROTIX_SITE") ?? "https://game-portal.example";
     }
 }
