@@ -34,10 +34,7 @@ namespace RalroTix.Tests
         [Fact]
         public void UpdateSelfReplacesACopyWithTheSitesLauncher()
         {
-            string copy = Path.Combine(machine.Dir, "app", "RalroTix.exe");
-            Directory.CreateDirectory(Path.GetDirectoryName(copy));
-            foreach (string file in new[] { "RalroTix.exe", "RalroTix.exe.config", "libkernel32stub.so" })
-                File.Copy(Path.Combine(Path.GetDirectoryName(Machine.Launcher), file), Path.Combine(machine.Dir, "app", file));
+            string copy = machine.CopyLauncher();
             int code;
             machine.StartSite("1.0.0");
             Assert.Contains("launcher up to date", machine.Run(copy, out code, "--update-self"));

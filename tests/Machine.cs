@@ -59,6 +59,21 @@ namespace RalroTix.Tests
             site = null;
         }
 
+        // A copy of the launcher, with what it needs beside it, in a folder of its own.
+        public string CopyLauncher()
+        {
+            string folder = Path.Combine(Dir, "app");
+            Directory.CreateDirectory(folder);
+            foreach (string file in new[] { "RalroTix.exe", "RalroTix.exe.config", "libkernel32stub.so" })
+                File.Copy(Path.Combine(Here, file), Path.Combine(folder, file));
+            return Path.Combine(folder, "RalroTix.exe");
+        }
+
+        public Process Start(string exe, params string[] args)
+        {
+            return Process.Start(new ProcessStartInfo("mono", Quote(exe) + " " + Quote(args)) { UseShellExecute = false });
+        }
+
         // The launcher as a user starts it from the command prompt: its output and exit code.
         public string Run(string exe, out int code, params string[] args)
         {
@@ -93,24 +108,30 @@ namespace RalroTix.Tests
             }
         }
 
-        // Acts on the first dialog of type T that opens; its modal loop runs the timer.
-        public static void WhenOpen<T>(Action<T> act) where T : Form
+        // Acts on the first dialog of type T that opens, as its modal loop runs the timer; a failure
+        // closes the dialog and fails the test when it ends.
+        public void WhenOpen<T>(Action<T> act) where T : Form
         {
             var timer = new System.Windows.Forms.Timer { Interval = 50 };
             timer.Tick += delegate
             {
-                foreach (Form form in Application.OpenForms)
+                // The newest first: a dialog opened from a dialog is the one in front.
+                for (int i = Application.OpenForms.Count - 1; i >= 0; i--)
                 {
-                    if (form is T && form.Visible)
+                    Form form = Application.OpenForms[i];
+                    if (form is T && form.Visible && form.Modal)
                     {
                         timer.Dispose();
-                        act((T)form);
+                        try { act((T)form); }
+                        catch (Exception e) { failure = e; form.Close(); }
                         return;
                     }
                 }
             };
             timer.Start();
         }
+
+        Exception failure;
 
         public static T Field<T>(object owner, string name)
         {
@@ -125,6 +146,8 @@ namespace RalroTix.Tests
         public void Dispose()
         {
             StopSite();
+            try { Directory.Delete(Dir, true); } catch (IOException) { }
+            if (failure != null) throw failure;
         }
     }
 }

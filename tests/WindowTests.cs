@@ -50,7 +50,7 @@ namespace RalroTix.Tests
             using (LauncherForm form = Open())
             {
                 bool seen = false;
-                Machine.WhenOpen<NewsForm>(news =>
+                machine.WhenOpen<NewsForm>(news =>
                 {
                     NewsText body = null;
                     foreach (Control child in news.Controls) if (child is NewsText) body = (NewsText)child;
@@ -73,9 +73,10 @@ namespace RalroTix.Tests
             using (LauncherForm form = Open())
             {
                 string progress = "";
+                form.bar.TextChanged += delegate { progress += form.bar.AccessibleName + ";"; };
                 form.main.PerformClick();
                 Assert.True(form.Busy);
-                Machine.Pump(() => { if (form.bar.Visible) progress += form.bar.AccessibleName + ";"; return !form.Busy; });
+                Machine.Pump(() => !form.Busy);
                 Assert.Contains("Загрузка игры (0.0 MB/0.0 MB)", progress);
                 Assert.Equal("Установлена версия 1.0.0", form.status.Text);
                 Assert.Equal("Играть", form.main.Text);
