@@ -210,7 +210,7 @@ internal class SiteNews {
             Servers.Add(s);
         }
     }
-    private static string Text(Dictionary<string, object> item, string key) {
+    internal static string Text(Dictionary<string, object> item, string key) {
         object value; return item.TryGetValue(key, out value) && value != null ? Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture) : "";
     }
     private static int Number(Dictionary<string, object> item, string key) { int n; return int.TryParse(Text(item, key), out n) ? n : 0; }

@@ -28,15 +28,12 @@ namespace RalroTix {
             var f = new JavaScriptSerializer().DeserializeObject(raw) as Dictionary<string, object>;
             if (f == null) throw new InvalidDataException("Сайт прислал непонятные сведения о версии");
             return new Release {
-                Version = Text(f, "version"), File = Text(f, "file"), Sha256 = Text(f, "sha256").ToLowerInvariant(),
-                LauncherSha256 = Text(f, "launcherSha256").ToLowerInvariant(), Size = Number(f, "size"), LauncherSize = Number(f, "launcherSize")
+                Version = SiteNews.Text(f, "version"), File = SiteNews.Text(f, "file"), Sha256 = SiteNews.Text(f, "sha256").ToLowerInvariant(),
+                LauncherSha256 = SiteNews.Text(f, "launcherSha256").ToLowerInvariant(), Size = Number(f, "size"), LauncherSize = Number(f, "launcherSize")
             };
         }
 
-        static string Text(Dictionary<string, object> f, string key) {
-            object value; return f.TryGetValue(key, out value) && value != null ? Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture) : "";
-        }
-        static long Number(Dictionary<string, object> f, string key) { long n; return long.TryParse(Text(f, key), out n) ? n : 0; }
+        static long Number(Dictionary<string, object> f, string key) { long n; return long.TryParse(SiteNews.Text(f, key), out n) ? n : 0; }
 
         readonly string root;
 

@@ -39,10 +39,10 @@ namespace RalroTix {
             links.SetBounds(500, 24, 130, 36);
             settings.SetBounds(644, 24, 130, 36);
             account.SetBounds(788, 24, 140, 36);
-            card.SetBounds(32, 300, 620, 160);
-            status.SetBounds(672, 372, 256, 28);
-            main.SetBounds(680, 412, 248, 48);
-            bar.SetBounds(32, 484, 896, 70);
+            card.SetBounds(32, 280, 620, 160);
+            main.SetBounds(680, 392, 248, 48);
+            status.SetBounds(32, 448, 896, 28);
+            bar.SetBounds(32, 486, 896, 70);
             links.Enabled = false;
 
             main.Click += (s, e) => OnMain();

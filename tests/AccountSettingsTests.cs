@@ -13,14 +13,6 @@ namespace RalroTix.Tests
 
         public void Dispose() { machine.Dispose(); }
 
-        static LauncherForm Open()
-        {
-            var form = new LauncherForm();
-            form.Show();
-            Machine.Pump(() => form.loaded);
-            return form;
-        }
-
         // Fills the account dialog and presses its main button; the note says what came of it.
         static string Submit(AccountForm dialog, string login, string password, string repeat)
         {
@@ -37,7 +29,7 @@ namespace RalroTix.Tests
         public void RegistersSignsOutAndSignsInAgain()
         {
             machine.StartSite("1.0.0");
-            using (LauncherForm form = Open())
+            using (LauncherForm form = Machine.OpenWindow())
             {
                 string mismatch = null, wrong = null;
                 machine.WhenOpen<AccountForm>(dialog =>
@@ -74,7 +66,7 @@ namespace RalroTix.Tests
             string desktopLink = Path.Combine(machine.Dir, "desktop", "TelraDor.url");
             string menuLink = Path.Combine(machine.Dir, "config", "Microsoft", "Windows", "Start Menu", "Programs", "TelraDor.url");
             string chosen = Path.Combine(machine.Dir, "games");
-            using (LauncherForm form = Open())
+            using (LauncherForm form = Machine.OpenWindow())
             {
                 machine.WhenOpen<SettingsForm>(dialog =>
                 {

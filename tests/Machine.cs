@@ -108,6 +108,15 @@ namespace RalroTix.Tests
             }
         }
 
+        // The window as Program makes it, once the site has loaded.
+        internal static LauncherForm OpenWindow()
+        {
+            var form = new LauncherForm();
+            form.Show();
+            Pump(() => form.loaded);
+            return form;
+        }
+
         // Acts on the first dialog of type T that opens, as its modal loop runs the timer; a failure
         // closes the dialog and fails the test when it ends.
         public void WhenOpen<T>(Action<T> act) where T : Form

@@ -13,21 +13,13 @@ namespace RalroTix.Tests
 
         public void Dispose() { machine.Dispose(); }
 
-        static LauncherForm Open()
-        {
-            var form = new LauncherForm();
-            form.Show();
-            Machine.Pump(() => form.loaded);
-            return form;
-        }
-
         static string GameLog(LauncherForm form) { return Path.Combine(form.GameFolder, "started.log"); }
 
         [Fact]
         public void OpensWithTheSitesNewsServersAndLinks()
         {
             machine.StartSite("1.0.0");
-            using (LauncherForm form = Open())
+            using (LauncherForm form = Machine.OpenWindow())
             {
                 Assert.Equal(new[] { "Зимнее обновление", "Небольшое исправление", "TelraDor открыт для всех" }, form.card.Lines[0].ConvertAll(l => l.Text));
                 Assert.NotNull(form.card.Picture);
@@ -47,7 +39,7 @@ namespace RalroTix.Tests
         public void ANewsLineOpensItsTextLaidOutAndScrolling()
         {
             machine.StartSite("1.0.0");
-            using (LauncherForm form = Open())
+            using (LauncherForm form = Machine.OpenWindow())
             {
                 bool seen = false;
                 machine.WhenOpen<NewsForm>(news =>
@@ -70,7 +62,7 @@ namespace RalroTix.Tests
         public void InstallsThenUpdatesThenPlays()
         {
             machine.StartSite("1.0.0");
-            using (LauncherForm form = Open())
+            using (LauncherForm form = Machine.OpenWindow())
             {
                 string progress = "";
                 form.bar.TextChanged += delegate { progress += form.bar.AccessibleName + ";"; };
@@ -82,7 +74,7 @@ namespace RalroTix.Tests
                 Assert.Equal("Играть", form.main.Text);
             }
             machine.StartSite("1.1.0");
-            using (LauncherForm form = Open())
+            using (LauncherForm form = Machine.OpenWindow())
             {
                 Assert.Equal("Обновить", form.main.Text);
                 form.main.PerformClick();
@@ -101,7 +93,7 @@ namespace RalroTix.Tests
             int code;
             machine.Run(Machine.Launcher, out code, "--install");
             machine.StopSite();
-            using (LauncherForm form = Open())
+            using (LauncherForm form = Machine.OpenWindow())
             {
                 Assert.StartsWith("Сайт недоступен", form.status.Text);
                 Assert.Equal(Theme.Warn, form.status.Ink);
@@ -142,7 +134,7 @@ namespace RalroTix.Tests
             {
                 Assert.Equal(new Size(960, 580), picture.Size);
                 // The middle of the main button, a child control, is yellow.
-                Assert.Equal(Theme.Yellow.ToArgb(), picture.GetPixel(804, 436).ToArgb());
+                Assert.Equal(Theme.Yellow.ToArgb(), picture.GetPixel(804, 416).ToArgb());
             }
             using (var picture = new Bitmap(settings))
             {
