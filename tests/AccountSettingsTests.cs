@@ -135,12 +135,8 @@ namespace RalroTix.Tests
 
         static string Xdotool(string args)
         {
-            using (Process run = Process.Start(new ProcessStartInfo("xdotool", args) { UseShellExecute = false, RedirectStandardOutput = true }))
-            {
-                string output = run.StandardOutput.ReadToEnd();
-                run.WaitForExit();
-                return output;
-            }
+            int code;
+            return Machine.Capture("xdotool", args, out code);
         }
 
         [Fact]

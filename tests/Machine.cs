@@ -77,11 +77,12 @@ namespace RalroTix.Tests
         // The launcher as a user starts it from the command prompt: its output and exit code.
         public string Run(string exe, out int code, params string[] args)
         {
-            using (Process run = Process.Start(new ProcessStartInfo("mono", Quote(exe) + " " + Quote(args))
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true
-            }))
+            return Capture("mono", Quote(exe) + " " + Quote(args), out code);
+        }
+
+        public static string Capture(string program, string args, out int code)
+        {
+            using (Process run = Process.Start(new ProcessStartInfo(program, args) { UseShellExecute = false, RedirectStandardOutput = true }))
             {
                 string output = run.StandardOutput.ReadToEnd();
                 run.WaitForExit();
