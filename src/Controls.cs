@@ -14,13 +14,8 @@ namespace RalroTix
     class Tick : Painted
     {
         bool on;
-        Action checkedChanged;
 
-        public event Action CheckedChanged
-        {
-            add { checkedChanged = (Action)Delegate.Combine(checkedChanged, value); }
-            remove { checkedChanged = (Action)Delegate.Remove(checkedChanged, value); }
-        }
+        public event Action CheckedChanged;
 
         public Tick()
         {
@@ -40,9 +35,9 @@ namespace RalroTix
                 }
                 on = value;
                 Invalidate();
-                if (checkedChanged != null)
+                if (CheckedChanged != null)
                 {
-                    checkedChanged();
+                    CheckedChanged();
                 }
             }
         }
@@ -415,12 +410,7 @@ namespace RalroTix
         int hoverLine = -1;
         readonly List<Rectangle> tabBoxes = new List<Rectangle>();
 
-        Action<Line> lineClicked;
-        public event Action<Line> LineClicked
-        {
-            add { lineClicked = (Action<Line>)Delegate.Combine(lineClicked, value); }
-            remove { lineClicked = (Action<Line>)Delegate.Remove(lineClicked, value); }
-        }
+        public event Action<Line> LineClicked;
 
         int tab;
         public int Tab
@@ -613,9 +603,9 @@ namespace RalroTix
                 return;
             }
             int row = LineAt(e.Location);
-            if (row >= 0 && lineClicked != null && Lines[tab][scroll + row].Tag != null)
+            if (row >= 0 && LineClicked != null && Lines[tab][scroll + row].Tag != null)
             {
-                lineClicked(Lines[tab][scroll + row]);
+                LineClicked(Lines[tab][scroll + row]);
             }
         }
 
