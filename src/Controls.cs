@@ -128,7 +128,7 @@ namespace RalroTix
             // ends inside the control.
             Rectangle r = new Rectangle(1, 0, Width - 3, Height - 1);
             // The shadow is drawn first so that the coloured text lands on top of it.
-            Theme.Text(g, Text, Font, new Rectangle(r.X + 1, r.Y + 1, r.Width, r.Height), Color.FromArgb(0, 0, 0), flags);
+            Theme.Text(g, Text, Font, new Rectangle(r.X + 1, r.Y + 1, r.Width, r.Height), Color.Black, flags);
             Theme.Text(g, Text, Font, r, Ink, flags);
         }
     }
@@ -207,7 +207,7 @@ namespace RalroTix
         {
             // The choice of format depends on total only. For example, 5 MB of 8 MB gives "(5.0
             // MB/8.0 MB)", and 50 MB of 200 MB gives "(50 MB/200 MB)".
-            string format = total < 10.0 * 1048576 ? "({0:0.0} MB/{1:0.0} MB)" : "({0:0} MB/{1:0} MB)";
+            string format = total < 10 * MB ? "({0:0.0} MB/{1:0.0} MB)" : "({0:0} MB/{1:0} MB)";
             return string.Format(CultureInfo.InvariantCulture, format, received / MB, total / MB);
         }
     }
