@@ -14,12 +14,12 @@ internal class UpdateNoticeForm : DarkDialog {
     public UpdateNoticeForm() : base(472, 274) {
         Title = "СИСТЕМНОЕ УВЕДОМЛЕНИЕ";
         Text = "Системное уведомление";
-        var ok = PillButton.Dark("Выйти");
-        ok.DialogResult = DialogResult.Cancel; ok.SetBounds(24, 210, 204, 38);
+        var quit = PillButton.Dark("Выйти");
+        quit.DialogResult = DialogResult.Cancel; quit.SetBounds(24, 210, 204, 38);
         var yes = new PillButton { Text = "Обновить", DialogResult = DialogResult.OK };
         yes.SetBounds(244, 210, 204, 38);
-        Controls.AddRange(new Control[] { ok, yes });
-        AcceptButton = yes; CancelButton = ok; ActiveControl = yes;
+        Controls.AddRange(new Control[] { quit, yes });
+        AcceptButton = yes; CancelButton = quit; ActiveControl = yes;
     }
     protected override void OnPaint(PaintEventArgs e) {
         base.OnPaint(e);
