@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Net;
@@ -29,7 +30,7 @@ namespace RalroTix {
                 // file; a copy taken to another account or machine fails to unprotect and lands in
                 // the catch, leaving the user signed out.
                 string raw = Encoding.UTF8.GetString(ProtectedData.Unprotect(File.ReadAllBytes(FilePath), Entropy, DataProtectionScope.CurrentUser));
-                var saved = new JavaScriptSerializer().DeserializeObject(raw) as System.Collections.Generic.Dictionary<string, object>;
+                var saved = new JavaScriptSerializer().DeserializeObject(raw) as Dictionary<string, object>;
                 // A payload that is valid JSON but not an object is treated like no saved account.
                 if (saved == null) return;
                 Session = Convert.ToString(saved["session"]);
@@ -42,12 +43,12 @@ namespace RalroTix {
         /// Throws if the answer lacks "session", "login" or "id"; the error then reaches the form
         /// as the message shown to the user.
         /// </summary>
-        static void Keep(System.Collections.Generic.Dictionary<string, object> answer) {
+        static void Keep(Dictionary<string, object> answer) {
             Session = Convert.ToString(answer["session"]);
             Login = Convert.ToString(answer["login"]);
             Id = Convert.ToInt64(answer["id"]);
             // Only the session code, login and id are written; the password never reaches disk.
-            var saved = new System.Collections.Generic.Dictionary<string, object> { { "session", Session }, { "login", Login }, { "id", Id } };
+            var saved = new Dictionary<string, object> { { "session", Session }, { "login", Login }, { "id", Id } };
             Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
             File.WriteAllBytes(FilePath, ProtectedData.Protect(Encoding.UTF8.GetBytes(new JavaScriptSerializer().Serialize(saved)), Entropy, DataProtectionScope.CurrentUser));
         }
@@ -58,7 +59,7 @@ namespace RalroTix {
         }
 
         // POST JSON на сайт; отвечает JSON, ошибка — {"error":"..."} с кодом
-        static System.Collections.Generic.Dictionary<string, object> Post(string path, System.Collections.Generic.Dictionary<string, object> body, out int status) {
+        static Dictionary<string, object> Post(string path, Dictionary<string, object> body, out int status) {
             using (var client = Installer.MakeClient()) {
                 client.Headers[HttpRequestHeader.ContentType] = "application/json; charset=utf-8";
                 client.Encoding = Encoding.UTF8;
@@ -76,28 +77,28 @@ namespace RalroTix {
                     status = (int)answer.StatusCode;
                     using (var reader = new StreamReader(answer.GetResponseStream(), Encoding.UTF8)) raw = reader.ReadToEnd();
                 }
-                System.Collections.Generic.Dictionary<string, object> data = null;
+                Dictionary<string, object> data = null;
                 // An error body that isn't JSON still yields the generic "Сайт ответил N" message
                 // below.
-                try { data = new JavaScriptSerializer().DeserializeObject(raw) as System.Collections.Generic.Dictionary<string, object>; } catch (Exception) { }
+                try { data = new JavaScriptSerializer().DeserializeObject(raw) as Dictionary<string, object>; } catch (Exception) { }
                 if (status != (int)HttpStatusCode.OK) {
                     object text;
                     throw new Exception(data != null && data.TryGetValue("error", out text) ? Convert.ToString(text) : "Сайт ответил " + status);
                 }
                 // A 200 with an empty or non-object body becomes an empty dictionary, so callers
                 // never get null.
-                return data ?? new System.Collections.Generic.Dictionary<string, object>();
+                return data ?? new Dictionary<string, object>();
             }
         }
 
         public static void SignIn(string login, string password) {
             int status;
-            Keep(Post("/login", new System.Collections.Generic.Dictionary<string, object> { { "login", login }, { "password", password } }, out status));
+            Keep(Post("/login", new Dictionary<string, object> { { "login", login }, { "password", password } }, out status));
         }
 
         public static void Register(string login, string password) {
             int status;
-            Keep(Post("/register", new System.Collections.Generic.Dictionary<string, object> { { "login", login }, { "password", password } }, out status));
+            Keep(Post("/register", new Dictionary<string, object> { { "login", login }, { "password", password } }, out status));
         }
 
         // Сессия всё ещё действительна? Нет — пора войти заново
@@ -106,14 +107,14 @@ namespace RalroTix {
             int status = 0;
             // status starts at 0 so a network failure, with no status set, counts as still valid;
             // only an explicit 401 forces a new sign-in.
-            try { Post("/me", new System.Collections.Generic.Dictionary<string, object> { { "session", Session } }, out status); return true; }
+            try { Post("/me", new Dictionary<string, object> { { "session", Session } }, out status); return true; }
             catch (Exception) { return status != (int)HttpStatusCode.Unauthorized; }
         }
 
         public static void SignOut() {
             // The server call is best effort; the local session is forgotten even when the site
             // can't be reached.
-            try { int status; Post("/logout", new System.Collections.Generic.Dictionary<string, object> { { "session", Session ?? "" } }, out status); }
+            try { int status; Post("/logout", new Dictionary<string, object> { { "session", Session ?? "" } }, out status); }
             catch (Exception) { }
             Forget();
         }
